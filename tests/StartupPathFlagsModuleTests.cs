@@ -74,11 +74,14 @@ public sealed class StartupPathFlagsModuleTests : IDisposable
     [Fact]
     public void ApplyingASnapshotCreatesUpgradesAndRemovesToggles()
     {
-        var module = StartSession("A.v100.Committed.0", "B.v100.Committed.0", "C.v100.Committed.0", "D.v1.Committed.0");
+        var module = StartSession("A.v100.Committed.0", "B.v100.Committed.0", "C.v100.Committed.0", "D.v1.Committed.0", "F.v1.Committed.0");
+        // A folder in the way of F's new marker makes its upgrade fail.
+        Directory.CreateDirectory(Path.Combine(FlagsDir, "F.v2.TentativeForNextSession.0"));
 
-        Update(module, ("A", true, 100), ("B", true, 200), ("C", false, 100), ("E", true, 5));
+        Update(module, ("A", true, 100), ("B", true, 200), ("C", false, 100), ("E", true, 5), ("F", true, 2));
 
-        Assert.Equal(new[] { "A.v100.Committed.0", "B.v200.TentativeForNextSession.0", "E.v5.TentativeForNextSession.0" }, Markers());
+        Assert.Equal(new[] { "A.v100.Committed.0", "B.v200.TentativeForNextSession.0", "E.v5.TentativeForNextSession.0", "F.v1.Committed.0" }, Markers());
+        Assert.True(module.IsFlagEnabled("F"));
         Assert.Equal("DISABLED", _recording.Annotations["StartupPathFlag-C"]);
         Assert.Equal("DISABLED", _recording.Annotations["StartupPathFlag-D"]);
         Assert.Equal(1, _activeFlagsChanges);

@@ -251,22 +251,21 @@ public sealed class StartupPathFlagsModule : Module<TopLevelScope>, IStartupPath
     }
 
     /// <summary>
-    /// The state change is worked out outside the lock from the value read during the loop; the
-    /// dictionary entry is then overwritten under the lock, even if another thread changed it in
-    /// between.
+    /// The state change is worked out under the lock from the current value, so a change that
+    /// another thread made to the toggle meanwhile is kept.
     /// </summary>
     private void ProcessFlagsAt(
         string timing,
         Func<ParsedFlagInfo, bool> needsProcessing,
         Func<ParsedFlagInfo, ParsedFlagInfo> applyProcessing)
     {
-        foreach (var (flagName, flagInfo) in _inMemoryFlags)
+        foreach (var flagName in _inMemoryFlags.Keys)
         {
-            if (!needsProcessing(flagInfo)) continue;
-
-            var updatedFlag = applyProcessing(flagInfo);
             using (Lock.On(GetLockObject(flagName)))
             {
+                if (GetFlagInfoLocked(flagName) is not { } flagInfo || !needsProcessing(flagInfo)) continue;
+
+                var updatedFlag = applyProcessing(flagInfo);
                 _inMemoryFlags[flagName] = updatedFlag;
                 
                 try
@@ -327,9 +326,9 @@ public sealed class StartupPathFlagsModule : Module<TopLevelScope>, IStartupPath
                     if (!currentFlag.HasValue || version > currentFlag.Value.Version)
                     {
                         var newFlag = ParsedFlagInfo.NewTentativeFlagForNextSession(flagName, version);
-                        _inMemoryFlags[flagName] = newFlag;
-
                         SyncFlagToDiskLocked(newFlag);
+
+                        _inMemoryFlags[flagName] = newFlag;
                         
                         var mode = currentFlag.HasValue ? "upgraded to" : "created at";
                         var fromVersion = currentFlag.HasValue ? $" from v{currentFlag.Value.Version}" : "";
