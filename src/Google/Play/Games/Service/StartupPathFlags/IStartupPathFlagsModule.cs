@@ -4,6 +4,10 @@ using System.Collections.Generic;
 using System;
 using Google.Hpe.Shared.V1;
 
+/// <summary>
+/// Members have no explicit values, so their numbers follow declaration order; inserting or
+/// reordering members renumbers the rest.
+/// </summary>
 public enum FlagState {
     // Has not been done for some reason. Could be due to frequency,
     // crashes, or something else.
@@ -24,10 +28,6 @@ public enum FlagState {
     // Due to heuristics, we cannot determine whether the flag should be set
     // Attempted or not.
     TentativeForNextSession,
-    /// <summary>
-    /// Members have no explicit values, so their numbers follow declaration order; inserting or
-    /// reordering members renumbers the rest.
-    /// </summary>
     AttemptedDeferred
 }
 
